@@ -566,17 +566,6 @@ namespace MoreSettings
         {
             if (parent == null) return;
 
-            // If this hierarchy has a protected child, ensure it is visible and traverse its children
-            if (ContainsProtectedChild(parent))
-            {
-                parent.gameObject.SetActive(true);
-                for (int i = 0; i < parent.childCount; i++)
-                {
-                    HideLobbyClutterRecursive(parent.GetChild(i));
-                }
-                return;
-            }
-
             for (int i = 0; i < parent.childCount; i++)
             {
                 var child = parent.GetChild(i);
