@@ -620,8 +620,8 @@ namespace MoreSettings
                     // prefab.
                     bool isMatch = mapId switch
                     {
-                        0 => name.Contains("skeld") || name.Contains("ship") || name.Contains("normal"),
-                        3 => name.Contains("skeld") || name.Contains("ship") || name.Contains("normal"),
+                        0 => name.Contains("skeld") || (name.Contains("ship") && !name.Contains("airship")) || name.Contains("normal"),
+                        3 => name.Contains("skeld") || (name.Contains("ship") && !name.Contains("airship")) || name.Contains("normal"),
                         1 => name.Contains("mira") || name.Contains("hq"),
                         2 => name.Contains("polus") || name.Contains("outpost"),
                         4 => name.Contains("airship"),
