@@ -30,12 +30,12 @@ namespace MoreSettings.Example
                 gameObject.AddComponent<SpriteRenderer>();
                 gameObject.AddComponent<Collider2D>();
             }
-            Make("Pizza", Lobby.transform.GetChild(0)).AddComponent<SpriteRenderer>();
+            Make("Pizza", Lobby.transform.GetChild(0)).AddComponent<SpriteRenderer>(); // on the Table
             foreach (string name in new[] { "Floor", "Wardrobe", "Laptop", "TableStand" })
             {
                 Make(name, Lobby).AddComponent<SpriteRenderer>();
             }
-            Make("Shadow", Lobby.transform.GetChild(5)).AddComponent<SpriteRenderer>();
+            Make("Shadow", Lobby.transform.GetChild(4)).AddComponent<SpriteRenderer>(); // in the Wardrobe
 
             foreach (string name in new[] { "Player", "Player2", "Player3" })
             {

@@ -47,7 +47,7 @@ namespace BepInEx.Unity.IL2CPP
         // The log is named after the plug-in's [BepInPlugin] name.
         protected BasePlugin()
         {
-            Log = new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
+            Log = new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
         }
 
         public Logging.ManualLogSource Log { get; }
