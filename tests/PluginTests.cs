@@ -148,6 +148,7 @@ public class PluginTests : IClassFixture<PluginTests.Loaded>
         Assert.Equal("SkeldShip", Plugin.SpawnedMapObject.name);
         Assert.Equal(-1f, Plugin.SpawnedMapObject.transform.localScale.x);
         Assert.Single(UnityEngine.Object.FindObjectsOfType<Transform>(true), t => t.name.EndsWith("Ship"));
+        Assert.Equal(new[] { "SkeldMap" }, Children(host.Overlay.transform).Where(t => t.gameObject.activeSelf).Select(t => t.name));
     }
 
     [Fact]
