@@ -71,12 +71,10 @@ namespace MoreSettings.Example
         }
 
         // As BepInEx's chainloader does: create the assembly's [BepInPlugin] class and call Load().
-        public static BasePlugin LoadPlugin(Assembly assembly)
+        public static void LoadPlugin(Assembly assembly)
         {
             Type type = assembly.GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
-            var plugin = (BasePlugin)Activator.CreateInstance(type);
-            plugin.Load();
-            return plugin;
+            ((BasePlugin)Activator.CreateInstance(type)).Load();
         }
 
         // "tab" presses Tab; any other line is typed into chat by the local player. Then a frame runs.
