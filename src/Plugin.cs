@@ -257,13 +257,14 @@ namespace MoreSettings
             // sync UI
             UpdateMapOverlays(targetPrefabIndex);
 
-            // Cache original positions of lobby and children so we can restore them correctly if moved
-            if (originalPositions.Count == 0 && lobby != null)
+            // Cache original positions of lobby and children so we can restore them correctly if
+            // moved. A child is cached the first time it is seen, so a later lobby is cached too.
+            if (lobby != null)
             {
                 for (int i = 0; i < lobby.transform.childCount; i++)
                 {
                     var child = lobby.transform.GetChild(i);
-                    if (child != null)
+                    if (child != null && !originalPositions.ContainsKey(child))
                     {
                         originalPositions[child] = child.position;
                     }
@@ -638,7 +639,7 @@ namespace MoreSettings
         }
 
         /// <summary>
-        /// Keyed by Transform, and filled once by SwitchMapScenery.
+        /// Keyed by Transform, and filled by SwitchMapScenery once for each lobby child.
         /// </summary>
         private static Dictionary<Transform, Vector3> originalPositions = new Dictionary<Transform, Vector3>();
     }

@@ -193,6 +193,16 @@ public class PluginTests : IClassFixture<PluginTests.Loaded>
         Assert.Equal(loaded.LobbyPositions, Children(host.Lobby.transform).Select(t => t.position));
         Assert.Equal(new Vector3(0f, 0f, -1f), PlayerControl.LocalPlayer.transform.position);
         Assert.All(Children(host.Overlay.transform), t => Assert.True(t.gameObject.activeSelf));
+
+        // A later lobby, as after a match: its own stations go back too.
+        var nextLobby = new GameObject("NextLobby").AddComponent<LobbyBehaviour>();
+        var laptop = new GameObject("Laptop").transform;
+        laptop.SetParent(nextLobby.transform);
+        laptop.position = new Vector3(3f, 1f, 0f);
+        LobbyUpdatePatch.SwitchMapScenery(nextLobby, 2);
+        LobbyUpdatePatch.SwitchMapScenery(nextLobby, -1);
+        UnityEngine.Object.Destroy(nextLobby.gameObject);
+        Assert.Equal(new Vector3(3f, 1f, 0f), laptop.position);
     }
 
     [Fact]
