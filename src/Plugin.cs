@@ -372,14 +372,15 @@ namespace MoreSettings
                 {
                     if (comp != null)
                     {
-                        string typeName = comp.GetType().Name;
+                        // Under IL2CPP each one comes back as a plain Component wrapper, so the type
+                        // name is the game-side one, and enabled is set through a cast to Behaviour.
+                        // Types are matched by substring on the type name, and a matched type that
+                        // is not a Behaviour is left as it is.
+                        string typeName = comp.GetIl2CppType().Name;
                         if (typeName.Contains("AudioSource") || typeName.Contains("Vision") || typeName.Contains("Fog"))
                         {
-                            // A plain Component has no enabled member, so it is set by reflection.
-                            // Types are matched by substring on the type name, and a matched type
-                            // without an "enabled" property is left as it is.
-                            var propInfo = comp.GetType().GetProperty("enabled");
-                            if (propInfo != null) propInfo.SetValue(comp, false);
+                            var behaviour = comp.TryCast<Behaviour>();
+                            if (behaviour != null) behaviour.enabled = false;
                         }
                     }
                 }

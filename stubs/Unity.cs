@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public class Object
+    public class Object : Il2CppSystem.Object
     {
         private string objectName = "";
 
