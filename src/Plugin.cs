@@ -274,7 +274,12 @@ namespace MoreSettings
             // Remove the previously spawned map
             if (Plugin.SpawnedMapObject != null)
             {
-                UnityEngine.Object.Destroy(Plugin.SpawnedMapObject);
+                // Releasing the Addressables instance frees its handle and destroys it. Destroy is
+                // for an instance that Addressables does not track.
+                if (!UnityEngine.AddressableAssets.Addressables.ReleaseInstance(Plugin.SpawnedMapObject))
+                {
+                    UnityEngine.Object.Destroy(Plugin.SpawnedMapObject);
+                }
                 // The reference is cleared immediately because Destroy is deferred. The -1 path
                 // and the next Update then treat the map as gone.
                 Plugin.SpawnedMapObject = null;

@@ -242,7 +242,22 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.AddressableAssets
 {
+    using System.Collections.Generic;
     using UnityEngine.ResourceManagement.AsyncOperations;
+
+    public static class Addressables
+    {
+        // The instances that InstantiateAsync made and that are not released yet.
+        internal static readonly HashSet<GameObject> Instances = new HashSet<GameObject>();
+
+        // Destroys an instance that InstantiateAsync made; false for any other object.
+        public static bool ReleaseInstance(GameObject instance)
+        {
+            if (!Instances.Remove(instance)) return false;
+            Object.Destroy(instance);
+            return true;
+        }
+    }
 
     public class AssetReference
     {
@@ -258,6 +273,7 @@ namespace UnityEngine.AddressableAssets
         {
             GameObject instance = build();
             instance.transform.position = position;
+            Addressables.Instances.Add(instance);
             return new AsyncOperationHandle<GameObject>(instance);
         }
     }
