@@ -332,6 +332,15 @@ namespace MoreSettings
                     // switch.
                     PlayerControl.LocalPlayer.transform.position = new Vector3(0, 0, -1);
                 }
+
+                // Put back the sorting layers and orders that the switches changed
+                foreach (var sorting in originalSorting)
+                {
+                    if (sorting.Key == null) continue;
+                    sorting.Key.sortingLayerName = sorting.Value.Layer;
+                    sorting.Key.sortingOrder = sorting.Value.Order;
+                }
+                originalSorting.Clear();
                 return;
             }
 
@@ -529,6 +538,7 @@ namespace MoreSettings
                                 {
                                     r.enabled = true;
                                     // Move to foreground sorting order top layer to prevent occlusion or invisibility
+                                    originalSorting.TryAdd(r, (r.sortingLayerName, r.sortingOrder));
                                     r.sortingLayerName = "Players";
                                     r.sortingOrder = 2000;
                                 }
@@ -557,6 +567,7 @@ namespace MoreSettings
                 {
                     if (r != null)
                     {
+                        originalSorting.TryAdd(r, (r.sortingLayerName, r.sortingOrder));
                         r.sortingLayerName = "Players";
                         r.sortingOrder = 2500; // Top overlay order
                     }
@@ -648,6 +659,12 @@ namespace MoreSettings
         /// Keyed by Transform, and filled by SwitchMapScenery once for each lobby child.
         /// </summary>
         private static Dictionary<Transform, Vector3> originalPositions = new Dictionary<Transform, Vector3>();
+
+        /// <summary>
+        /// The sorting layer and order that each renderer had before the switches moved it to the
+        /// top. The -1 path puts them back and empties it.
+        /// </summary>
+        private static Dictionary<Renderer, (string Layer, int Order)> originalSorting = new Dictionary<Renderer, (string Layer, int Order)>();
     }
     [HarmonyPatch(typeof(ChatController), "AddChat")]
     public static class ChatControllerAddChatPatch
