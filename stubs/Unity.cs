@@ -242,7 +242,6 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.AddressableAssets
 {
-    using System.Collections.Generic;
     using UnityEngine.ResourceManagement.AsyncOperations;
 
     public static class Addressables
