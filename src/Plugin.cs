@@ -2,11 +2,7 @@ using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace MoreSettings
 {
