@@ -19,7 +19,7 @@ namespace MoreSettings
 
         public override void Load()
         {
-            var harmony = new Harmony("com.yourname.moresettings");
+            var harmony = new Harmony(PluginInfo.PLUGIN_GUID);
             harmony.PatchAll();
             Log.LogInfo("More Settings mod loaded successfully!");
         }
