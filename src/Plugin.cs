@@ -244,14 +244,14 @@ namespace MoreSettings
         }
 
         // Run-time swaps the physical visual background scenery in the lobby screen
-        public static void SwitchMapScenery(LobbyBehaviour lobby, int targetPrefabIndex)
+        public static void SwitchMapScenery(LobbyBehaviour lobby, int targetMapId)
         {
             // This is set before anything else, so it holds the requested id even when no prefab
             // could be spawned.
-            Plugin.ActivePhysicalMapId = targetPrefabIndex;
+            Plugin.ActivePhysicalMapId = targetMapId;
 
             // sync UI
-            UpdateMapOverlays(targetPrefabIndex);
+            UpdateMapOverlays(targetMapId);
 
             // Cache original positions of lobby and children so we can restore them correctly if
             // moved. A child is cached the first time it is seen, so a later lobby is cached too.
@@ -282,7 +282,7 @@ namespace MoreSettings
             }
 
             // -1 reset original lobby
-            if (targetPrefabIndex == -1)
+            if (targetMapId == -1)
             {
                 // The cached clutter is reactivated before the list is cleared, so nothing hidden
                 // by the last switch stays hidden.
@@ -341,8 +341,8 @@ namespace MoreSettings
             }
 
             // Find Map Config mapping (AmongUsClient.ShipPrefabs)
-            int actualIndex = targetPrefabIndex == 3 ? 0 : targetPrefabIndex;
-            bool flipX = (targetPrefabIndex == 3);
+            int actualIndex = targetMapId == 3 ? 0 : targetMapId;
+            bool flipX = (targetMapId == 3);
 
             GameObject spawnedMap = null;
             if (AmongUsClient.Instance != null)
@@ -420,7 +420,7 @@ namespace MoreSettings
             Vector3 playerSpawnPos;
             // Ids 0 and 3 share a spawn point at x = 0. Mirroring around the origin leaves x = 0
             // in place, so the same point works for both. Unknown ids fall back to the origin.
-            switch (targetPrefabIndex)
+            switch (targetMapId)
             {
                 case 0: playerSpawnPos = new Vector3(0, 0.2f, -1f); break;
                 case 3: playerSpawnPos = new Vector3(0, 0.2f, -1f); break;
