@@ -124,7 +124,7 @@ namespace MoreSettings
                 }
                 
                 // Toggle any map button objects found anywhere in the HUD hierarchy
-                UpdateMapButtonLayout(DestroyableSingleton<HudManager>.Instance.transform, mapIsActive);
+                SetMapButtonsActive(DestroyableSingleton<HudManager>.Instance.transform, mapIsActive);
             }
             // Tab toggles every MapBehaviour, including inactive ones. If Close or Show throws,
             // Show is retried once and a second failure is ignored.
@@ -164,7 +164,7 @@ namespace MoreSettings
         /// Names match on the substrings "mapbutton" or "map_button", or on exactly "map". The
         /// subtree of a matched child is still searched.
         /// </summary>
-        private static void UpdateMapButtonLayout(Transform parent, bool active)
+        private static void SetMapButtonsActive(Transform parent, bool active)
         {
             if (parent == null) return;
 
@@ -195,7 +195,7 @@ namespace MoreSettings
 
                 if (child.childCount > 0)
                 {
-                    UpdateMapButtonLayout(child, active);
+                    SetMapButtonsActive(child, active);
                 }
             }
         }
