@@ -83,7 +83,7 @@ namespace MoreSettings
             // Dynamically set HUD elements
             if (DestroyableSingleton<HudManager>.Instance != null)
             {
-                // 1. Task Bar / Credits
+                // Task Bar / Credits
                 if (DestroyableSingleton<HudManager>.Instance.TaskPanel != null)
                 {
                     // The task panel is shown only with a map, and the report button is shown only
@@ -91,20 +91,20 @@ namespace MoreSettings
                     DestroyableSingleton<HudManager>.Instance.TaskPanel.gameObject.SetActive(mapIsActive);
                 }
 
-                // 2. Report Button
+                // Report Button
                 if (DestroyableSingleton<HudManager>.Instance.ReportButton != null)
                 {
                     DestroyableSingleton<HudManager>.Instance.ReportButton.gameObject.SetActive(!mapIsActive);
                 }
 
-                // 3. Chat Bubble
+                // Chat Bubble
                 if (DestroyableSingleton<HudManager>.Instance.Chat != null && DestroyableSingleton<HudManager>.Instance.Chat.gameObject != null)
                 {
                     // Always show chat so the user can type /map changes
                     DestroyableSingleton<HudManager>.Instance.Chat.gameObject.SetActive(true);
                 }
 
-                // 4. Map Button - ONLY active and visible when a map background is spawned
+                // Map Button - ONLY active and visible when a map background is spawned
                 if (DestroyableSingleton<HudManager>.Instance.MapButton != null)
                 {
                     DestroyableSingleton<HudManager>.Instance.MapButton.gameObject.SetActive(mapIsActive);
